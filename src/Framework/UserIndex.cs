@@ -64,7 +64,7 @@ namespace ALNEVIO.JaldaVia.Framework
 
         public void SendDataToInflux(Dictionary<string, object> userIndexData)
         {
-            InfluxDBTimeSeriesService timeSeriesService = new InfluxDBTimeSeriesService("https://westeurope-1.azure.cloud2.influxdata.com", "YOUR_INFLUXDB_TOKEN", "JaldaViaUsageIndex", "org@example.com");
+            InfluxDBTimeSeriesService timeSeriesService = new InfluxDBTimeSeriesService(Environment.GetEnvironmentVariable("INFLUXDB_URL") ?? "https://westeurope-1.azure.cloud2.influxdata.com", "YOUR_INFLUXDB_TOKEN", "JaldaViaUsageIndex", "org@example.com");
             DateTime timestamp = DateTime.Now;
 
             foreach (var indexValue in userIndexData)

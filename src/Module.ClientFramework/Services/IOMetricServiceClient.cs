@@ -1,7 +1,6 @@
 using Library.Logic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using Workflow;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -23,7 +22,7 @@ namespace ALNEVIO.JaldaVia.Framework.Services
 
         #region Members
 
-        private readonly Uri baseUri = new Uri("https://telemetry.example/IOMetricAPI/");
+        private readonly Uri baseUri = new Uri(Environment.GetEnvironmentVariable("IOMETRIC_API_URL") ?? "https://telemetry.example/IOMetricAPI/");
         private string apiToken = "";
 
         private string bucket;

@@ -1,0 +1,9 @@
+using System;
+
+namespace ALNEVIO.JaldaVia.Framework.Infrastructure
+{
+    public interface IMessenger
+    {
+        void Register<TMessage>(object recipient, Action<TMessage> action);
+    }
+}

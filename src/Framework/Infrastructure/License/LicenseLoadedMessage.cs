@@ -1,0 +1,6 @@
+namespace ALNEVIO.JaldaVia.Framework.Infrastructure.License
+{
+    public class LicenseLoadedMessage
+    {
+    }
+}
