@@ -8,7 +8,6 @@ using System.Dynamic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -133,7 +132,7 @@ public class FrameworkTests
         var answer = "[]";
         for (int i = 0; i < 50 && answer == "[]"; i++)
         {
-            Thread.Sleep(100);
+            await Task.Delay(100);
             answer = await client.GetMeasuresByQuery("Flow");
         }
         Assert.Contains("\"Metric\":\"5\"", answer);
