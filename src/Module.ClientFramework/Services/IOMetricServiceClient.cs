@@ -292,7 +292,7 @@ namespace ALNEVIO.JaldaVia.Framework.Services
         {
             var res = new List<SingleMetricValue>();
 
-            var bf = new BinaryFormatter();
+            var bf = new BinaryFormatter { Binder = new QueueItemBinder() };
 
             using (var q = PersistentQueue.WaitFor(this.queuePath, queueTimeout))
             using (var session = q.OpenSession())
@@ -325,6 +325,21 @@ namespace ALNEVIO.JaldaVia.Framework.Services
             using (var session = q.OpenSession())
             {
                 return q.EstimatedCountOfItemsInQueue;
+            }
+        }
+
+        private class QueueItemBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            private static readonly Type[] queueItemTypes = { typeof(SingleMetricValue), typeof(Dictionary<string, string>), typeof(KeyValuePair<string, string>), Type.GetType("System.Collections.Generic.GenericEqualityComparer`1[System.String]") };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(typeName + ", " + assemblyName);
+                if (!queueItemTypes.Contains(type))
+                {
+                    throw new System.Runtime.Serialization.SerializationException("Unexpected type in the metric queue: " + typeName);
+                }
+                return type;
             }
         }
         #endregion DiskQueue
