@@ -125,7 +125,8 @@ public class FrameworkTests
         var client = NewClient();
         Assert.Equal("", await client.GetMeasuresByQuery("Flow"));
 
-        typeof(IOMetricServiceClient).GetField("initialized", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(client, true);
+        var initialized = typeof(IOMetricServiceClient).GetField("initialized", BindingFlags.NonPublic | BindingFlags.Instance);
+        initialized.SetValue(client, true);
         client.AddMeasure(Metric(5, "Flow"), DateTime.Now, 2);
         host.Send(new LicenseLoadedMessage());
 
@@ -136,5 +137,10 @@ public class FrameworkTests
             answer = await client.GetMeasuresByQuery("Flow");
         }
         Assert.Contains("\"Metric\":\"5\"", answer);
+
+        Environment.SetEnvironmentVariable("IOMETRIC_API_URL", "http://127.0.0.1:18086/");
+        var misdirected = NewClient();
+        initialized.SetValue(misdirected, true);
+        Assert.Equal("", await misdirected.GetMeasuresByQuery("Flow"));
     }
 }

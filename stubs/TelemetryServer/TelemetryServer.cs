@@ -51,13 +51,14 @@ public class TelemetryServer
                 {
                     Measures.AddRange(JsonNode.Parse(body).AsArray().Select(x => x.DeepClone()));
                 }
-                else if (path.EndsWith("/GetMeasures"))
+                else if (path.EndsWith("/IOMetricAPI/GetMeasures"))
                 {
                     answer = JsonSerializer.Serialize(Measures.Where(x => request.QueryString["query"].Contains((string)x["PhysicalQuantity"])));
                 }
                 else
                 {
                     context.Response.StatusCode = 404;
+                    answer = "Not found";
                 }
             }
             var data = Encoding.UTF8.GetBytes(answer);

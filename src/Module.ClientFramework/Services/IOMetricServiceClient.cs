@@ -225,7 +225,7 @@ namespace ALNEVIO.JaldaVia.Framework.Services
                     using (var request = GetClient())
                     {
                         var response = await request.GetAsync(requestUrl);
-                        this.HandleResponseCode(response);
+                        await this.HandleResponseCode(response);
 
                         LogInformation($"Executed query with success");
                         LogInformation($" - using request: GetMeasures?query={query}");
@@ -244,11 +244,12 @@ namespace ALNEVIO.JaldaVia.Framework.Services
         #endregion Perform Request Url Query (must be url encoded)
 
         #region Response Handling
-        private async void HandleResponseCode(HttpResponseMessage response)
+        private async Task HandleResponseCode(HttpResponseMessage response)
         {
             if (!response.IsSuccessStatusCode)
             {
                 var data = await response.Content.ReadAsStringAsync();
+                throw new HttpRequestException(data, null, response.StatusCode);
             }
         }
         #endregion Response Handling
